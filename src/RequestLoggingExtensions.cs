@@ -1,0 +1,98 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Serilog;
+using Serilog.AspNetCore;
+using Serilog.Events;
+using System.Security.Claims;
+using Elladex.Logging;
+
+namespace Elladex.Logging;
+
+public static class RequestLoggingExtensions
+{
+    public const string TenantIdHeader = "X-TenantId";
+    public const string AppVersionHeader = "X-App-Version";
+
+    public static IApplicationBuilder UseElladexRequestLogging(
+        this IApplicationBuilder app,
+        Action<IDiagnosticContext, HttpContext>? additionalEnrich = null)
+    {
+        app.UseSerilogRequestLogging(opts =>
+        {
+            opts.GetLevel = (httpContext, elapsed, exception) =>
+            {
+                LogEventLevel level;
+
+                // Requests the client cancelled log as Warning, not Error, even with a 5xx status.
+                if (httpContext.RequestAborted.IsCancellationRequested && exception is OperationCanceledException)
+                {
+                    level = LogEventLevel.Warning;
+                }
+                else if (httpContext.Response.StatusCode < 500)
+                {
+                    level = LogEventLevel.Information;
+                }
+                else
+                {
+                    level = LogEventLevel.Error;
+                }
+
+                return level;
+            };
+            opts.IncludeQueryInRequestPath = true;
+            opts.EnrichDiagnosticContext = (diagnosticContext, httpContext) =>
+            {
+                diagnosticContext.Set("RequestHost", (object)httpContext.Request.Host.Value);
+                diagnosticContext.Set("RequestScheme", (object)httpContext.Request.Scheme);
+
+                // Only the first header value is used. An empty value is still recorded, unlike
+                // AppVersion below.
+                var tenantId = httpContext.Request.Headers[TenantIdHeader].FirstOrDefault();
+                if (tenantId != null)
+                {
+                    diagnosticContext.Set("XTenantId", (object)tenantId);
+                }
+
+                var appVersion = httpContext.Request.Headers[AppVersionHeader].FirstOrDefault();
+                if (!string.IsNullOrEmpty(appVersion))
+                {
+                    diagnosticContext.Set("AppVersion", (object)appVersion);
+                }
+
+                var user = httpContext.User;
+
+                // A null Identity counts as not signed in, so no claims are read.
+                var isAuthenticated = user.Identity?.IsAuthenticated == true;
+
+                if (isAuthenticated)
+                {
+                    var clientId = user.GetClientId()?.Value;
+                    if (clientId != null)
+                    {
+                        diagnosticContext.Set("ClientId", (object)clientId);
+                    }
+
+                    var userId = user.FindFirstValue(ClaimTypes.NameIdentifier);
+                    if (userId != null)
+                    {
+                        diagnosticContext.Set("UserId", (object)userId);
+                    }
+
+                    var tenantUuid = user.GetUuidCompany()?.Value;
+                    if (tenantUuid != null)
+                    {
+                        // Claim-based TenantId is kept apart from the header-based XTenantId, so
+                        // both can be compared.
+                        diagnosticContext.Set("TenantId", (object)tenantUuid);
+                    }
+                }
+
+                // Runs last, on every request whether signed in or not, after the built-in
+                // details.
+                additionalEnrich?.Invoke(diagnosticContext, httpContext);
+            };
+        });
+
+        return app;
+    }
+}
