@@ -15,7 +15,7 @@ namespace Elladex.Logging.Tests;
 public class LoggingTests : ILogEventSink
 {
     readonly List<LogEvent> events = new();
-    public void Emit(LogEvent logEvent) => events.Add(logEvent);
+    void ILogEventSink.Emit(LogEvent logEvent) => events.Add(logEvent);
 
     static readonly Claim[] Claims =
     {
