@@ -28,7 +28,7 @@ public static class RequestLoggingExtensions
                 {
                     level = LogEventLevel.Warning;
                 }
-                else if (httpContext.Response.StatusCode < 500)
+                else if (exception == null && httpContext.Response.StatusCode < 500)
                 {
                     level = LogEventLevel.Information;
                 }

@@ -65,7 +65,7 @@ public class LoggingTests : ILogEventSink
     [Theory]
     [InlineData(499, false, false, LogEventLevel.Information)]
     [InlineData(500, true, false, LogEventLevel.Error)]
-    [InlineData(500, false, true, LogEventLevel.Error)]
+    [InlineData(200, false, true, LogEventLevel.Error)]
     [InlineData(500, true, true, LogEventLevel.Warning)]
     public async Task LevelFollowsStatusUnlessTheClientCancelled(int status, bool aborted, bool throws, LogEventLevel level)
     {
