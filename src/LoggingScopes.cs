@@ -15,9 +15,8 @@ public static class LoggingScopes
 
     public static IDisposable BeginUserIdScope(ClaimsPrincipal user)
     {
-        string nameIdentifier = ClaimTypes.NameIdentifier;
         // Null when the claim is absent; UserId is then pushed as null.
-        string userId = user.FindFirstValue(nameIdentifier);
+        string userId = user.FindFirstValue(ClaimTypes.NameIdentifier);
         return LogContext.PushProperty("UserId", userId);
     }
 }

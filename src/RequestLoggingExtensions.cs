@@ -4,7 +4,6 @@ using Serilog;
 using Serilog.AspNetCore;
 using Serilog.Events;
 using System.Security.Claims;
-using Elladex.Logging;
 
 namespace Elladex.Logging;
 
