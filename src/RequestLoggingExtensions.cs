@@ -41,21 +41,21 @@ public static class RequestLoggingExtensions
             opts.IncludeQueryInRequestPath = true;
             opts.EnrichDiagnosticContext = (diagnosticContext, httpContext) =>
             {
-                diagnosticContext.Set("RequestHost", (object)httpContext.Request.Host.Value);
-                diagnosticContext.Set("RequestScheme", (object)httpContext.Request.Scheme);
+                diagnosticContext.Set("RequestHost", httpContext.Request.Host.Value);
+                diagnosticContext.Set("RequestScheme", httpContext.Request.Scheme);
 
                 // Only the first header value is used. An empty value is still recorded, unlike
                 // AppVersion below.
                 var tenantId = httpContext.Request.Headers[TenantIdHeader].FirstOrDefault();
                 if (tenantId != null)
                 {
-                    diagnosticContext.Set("XTenantId", (object)tenantId);
+                    diagnosticContext.Set("XTenantId", tenantId);
                 }
 
                 var appVersion = httpContext.Request.Headers[AppVersionHeader].FirstOrDefault();
                 if (!string.IsNullOrEmpty(appVersion))
                 {
-                    diagnosticContext.Set("AppVersion", (object)appVersion);
+                    diagnosticContext.Set("AppVersion", appVersion);
                 }
 
                 var user = httpContext.User;
@@ -68,13 +68,13 @@ public static class RequestLoggingExtensions
                     var clientId = user.GetClientId()?.Value;
                     if (clientId != null)
                     {
-                        diagnosticContext.Set("ClientId", (object)clientId);
+                        diagnosticContext.Set("ClientId", clientId);
                     }
 
                     var userId = user.FindFirstValue(ClaimTypes.NameIdentifier);
                     if (userId != null)
                     {
-                        diagnosticContext.Set("UserId", (object)userId);
+                        diagnosticContext.Set("UserId", userId);
                     }
 
                     var tenantUuid = user.GetUuidCompany()?.Value;
@@ -82,7 +82,7 @@ public static class RequestLoggingExtensions
                     {
                         // Claim-based TenantId is kept apart from the header-based XTenantId, so
                         // both can be compared.
-                        diagnosticContext.Set("TenantId", (object)tenantUuid);
+                        diagnosticContext.Set("TenantId", tenantUuid);
                     }
                 }
 
